@@ -1311,7 +1311,7 @@ namespace WinSystemHarden
                         DateTime refTime = _currentBatchTime ?? DateTime.Now;
                         // The 60-minute window is measured from the batch start, not from now. An
                         // entry logged 59 minutes before the batch started still counts.
-                        bool flag20 = _pendingRecords.ContainsKey(itemKey) || _hardenHistory.Any((HardenRecord h) => h.ItemKey == itemKey && h.IsApplied && (refTime - h.ExecuteTime).TotalMinutes < 60.0 && ((h.RollbackCommand != null && h.RollbackCommand.Contains("{current}")) || (h.AdditionalCommands != null && h.AdditionalCommands.Any((string cmd) => cmd.Contains("{current}")))));
+                        bool flag20 = _pendingRecords.ContainsKey(itemKey) || _hardenHistory.Any((HardenRecord h) => h.ItemName == itemKey && !h.IsRolledBack && (refTime - h.Time).TotalMinutes < 60.0 && h.Commands != null && h.Commands.Any((string cmd) => cmd.Contains("{current}")));
                         if (!flag20)
                         {
                             num2++;
@@ -1326,7 +1326,7 @@ namespace WinSystemHarden
                     if (!flag && !flag2)
                     {
                         DateTime refTime = _currentBatchTime ?? DateTime.Now;
-                        bool flag21 = _pendingRecords.ContainsKey(itemKey) || _hardenHistory.Any((HardenRecord h) => h.ItemKey == itemKey && h.IsApplied && (refTime - h.ExecuteTime).TotalMinutes < 60.0);
+                        bool flag21 = _pendingRecords.ContainsKey(itemKey) || _hardenHistory.Any((HardenRecord h) => h.ItemName == itemKey && !h.IsRolledBack && (refTime - h.Time).TotalMinutes < 60.0);
                         if (flag21)
                         {
                             num++;
@@ -1346,17 +1346,13 @@ namespace WinSystemHarden
                 // Only verified successes are added to the session total. Skipped items and
                 // failures are not.
                 _thisSessionHardenedCount += num;
-                // UI work is marshalled through SafeUpdateUI. The unsaved-changes flag is cleared
-                // there, together with the refresh.
+                // UI work is marshalled through SafeUpdateUI: the history, the Rollback page and
+                // the top bar's counts are refreshed there.
                 SafeUpdateUI(delegate
                 {
-                    RebuildHardenReportHTML();
-                    RefreshHardenResultPanel();
-                    LoadHardenHistory();
-                    LoadRollbackPanel();
-                    UpdateExecReportButtonText();
-                    _hasUnsavedHardenChanges = false;
-                    UpdateSystemScoreDisplay(true);
+                    LoadHistory();
+                    InitRollbackPage();
+                    UpdateTopStatus();
                 }, true);
                 // Reached only on success. On the exception path the session lock is not cleared,
                 // the error is logged, and it is rethrown to the caller.

@@ -102,19 +102,18 @@ namespace WinSystemHarden
 
                     // === Execute hardening ===
                     int completedItems = 0;
-                    // Copied into locals so the lambda captures values; completedItems is passed
-                    // by value, so changes inside ApplyHardenItems are not seen here.
+                    // Copied into locals so the lambda captures values; completedItems and
+                    // summaryMsg are passed by ref, so ApplySelectedHardenItems updates them here.
                     int totalItems = totalChecked;
 
                     // Runs off the UI thread; summaryMsg is written inside the task and read only
                     // after the await returns.
                     await Task.Run(() =>
                     {
-                        var result = ApplyHardenItems(itemsToExecute, completedItems, totalItems, progressForm);
-                        summaryMsg = result;
+                        ApplySelectedHardenItems(itemsToExecute, totalItems, progressForm, ref completedItems, totalItems, ref summaryMsg);
                     });
 
-                    // Complete is skipped if ApplyHardenItems throws, but the inner finally still
+                    // Complete is skipped if ApplySelectedHardenItems throws, but the inner finally still
                     // disposes the form before the outer catch reports the error.
                     progressForm.Complete();
                 }

@@ -69,7 +69,7 @@ namespace WinSystemHarden
         }
         #region Fields
         private int _thisSessionHardenedCount = 0;
-        private void SafeUpdateUI(Action action, bool force = false)
+        private void SafeUpdateUI(Action action, bool forceImmediate = false)
         {
             try
             {
@@ -77,12 +77,12 @@ namespace WinSystemHarden
                 // disposed or handle-less form instead of throwing.
                 if (this.IsDisposed || this.Disposing) return;
                 if (!this.IsHandleCreated) return;
-                // The lock guards the shared timestamp. Unless force is set, a call within 100 ms
+                // The lock guards the shared timestamp. Unless forceImmediate is set, a call within 100 ms
                 // of the last accepted one is dropped, not queued. For example, calls at t=0, 50
                 // and 120 ms run the first and third actions only.
                 lock (_safeUpdateLock)
                 {
-                    if (!force)
+                    if (!forceImmediate)
                     {
                         TimeSpan elapsed = DateTime.Now - _lastSafeUpdateTime;
                         if (elapsed.TotalMilliseconds < SAFE_UPDATE_THROTTLE_MS)

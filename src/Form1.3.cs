@@ -80,9 +80,10 @@ namespace WinSystemHarden
             if (originalValue == null)
                 return $"reg delete \"HKLM\\{hklmPath}\" /v {valueName} /f {GetRegViewArg()}";
             string valStr = originalValue is string s ? s : originalValue.ToString();
-            // REG_SZ data is wrapped in backslash-escaped quotes so spaces stay in one /d
-            // argument. For example, abc c becomes \"abc c\". Other types are passed bare.
-            string quotedVal = regType == "REG_SZ" ? $"\\\"{valStr}\\\"" : valStr;
+            // REG_SZ data is wrapped in plain quotes so spaces stay in one /d argument; the
+            // quotes group it and are removed. For example, abc c becomes "abc c". Other types
+            // are passed bare.
+            string quotedVal = regType == "REG_SZ" ? $"\"{valStr}\"" : valStr;
             // Example for a DWORD of 1: reg add "HKLM\Path" /v Name /t REG_DWORD /d 1 /f /reg:64.
             // The /reg flag matches GetNativeRegistryView, so undo hits the same branch that was
             // written.

@@ -35,9 +35,10 @@ namespace WinSystemHarden
                 // measure their 60-minute window from this moment, so records made during this run
                 // always fall inside it.
                 _currentBatchTime = new DateTime?(DateTime.Now);
-                // Reset here so that nothing left over from an earlier batch is attributed to this
-                // one.
+                // Reset here so that nothing left over from an earlier batch, such as the
+                // verification records of the last run, is attributed to this one.
                 _actuallyChanged.Clear();
+                _pendingRecords.Clear();
                 foreach (HardenItemInfo hardenItemInfo in itemsToExecute)
                 {
                     ExecuteSingleHardenItem(hardenItemInfo.GroupKey, hardenItemInfo.ItemKey, progressForm, ref completedItems, totalItems);

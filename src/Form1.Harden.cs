@@ -191,9 +191,9 @@ namespace WinSystemHarden
                 // === Always clear in-progress state (even on exception) ===
                 _isHardenOrRollbackInProgress = false;
                 UpdateHardenButtonsState();
-                // An empty action with the second argument true is passed only to force a UI
-                // refresh once the operation ends.
-                SafeUpdateUI(() => { }, true);
+                // The top bar is refreshed once the operation ends, so its status reads Ready
+                // again instead of Hardening.
+                SafeUpdateUI(() => UpdateTopStatus(), true);
             }
         }
 

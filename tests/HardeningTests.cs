@@ -69,6 +69,7 @@ namespace Tests
 
                 app.PumpUntil(() => app.Get<Label>("lblTopThisSession").Text == "This Session: 5 items");
                 Assert.Equal("Total Hardened: 5 items", app.Get<Label>("lblTopTotalApplied").Text);
+                Assert.Equal("Status: Ready", app.Get<Label>("lblTopStatus").Text);
                 app.Get<Button>("btnRollback").PerformClick();
                 TreeNode timePoint = History(app).Nodes.Cast<TreeNode>().Single();
                 Assert.EndsWith("- 5 hardening item(s)", timePoint.Text);

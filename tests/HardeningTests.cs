@@ -157,7 +157,7 @@ namespace Tests
         {
             AppSession.Reset();
             Directory.CreateDirectory(AppSession.DataDir);
-            DateTime boot = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount);
+            DateTime boot = DateTime.Now - TimeSpan.FromSeconds(double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture));
             SaveConfig(new AppConfig { PendingRebootRequired = true, PendingRebootTime = boot.AddHours(-1) });
             using (var app = new AppSession())
             {

@@ -29,15 +29,21 @@ namespace WinSystemHarden
             }
         }
 
-        // Callers hold _logLock. The oldest entries go first once MAX_LOG_ENTRIES is passed.
+        // Callers hold _logLock.
         private void AddLogEntry(LogEntry entry)
         {
             _logEntries.Add(entry);
+            TrimLogEntries();
+            _logSequence++;
+        }
+
+        // Callers hold _logLock. The oldest entries go first once MAX_LOG_ENTRIES is passed.
+        private void TrimLogEntries()
+        {
             if (_logEntries.Count > MAX_LOG_ENTRIES)
             {
                 _logEntries.RemoveRange(0, _logEntries.Count - MAX_LOG_ENTRIES);
             }
-            _logSequence++;
         }
 
         /// <summary>
@@ -118,10 +124,7 @@ namespace WinSystemHarden
                 {
                     // Saved entries are older than any logged while the window was built.
                     _logEntries.InsertRange(0, saved);
-                    if (_logEntries.Count > MAX_LOG_ENTRIES)
-                    {
-                        _logEntries.RemoveRange(0, _logEntries.Count - MAX_LOG_ENTRIES);
-                    }
+                    TrimLogEntries();
                 }
             }
             catch (Exception ex)

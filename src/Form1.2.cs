@@ -623,9 +623,11 @@ namespace WinSystemHarden
                     }
                     catch (Exception ex)
                     {
+                        // The error is not rethrown: this method is async void, so nothing could
+                        // catch it. The result below lists the records left not rolled back, and
+                        // the in-progress flags are cleared at the end.
                         progressForm.UpdateStatus("Error: " + ex.Message);
                         AddHardenLog($"Rollback exception: {ex.Message}", LogLevel.Info);
-                        throw;
                     }
                 });
 
@@ -756,8 +758,9 @@ namespace WinSystemHarden
 
                             // The recovered records are merged into history and saved before the
                             // page may be opened, so the Rollback tree can show them. This happens
-                            // whichever button the user pressed.
-                            _hardenHistory.AddRange(pendingSession);
+                            // whichever button the user pressed. The batch was taken from history,
+                            // so a record already there (same item and time) is not added again.
+                            _hardenHistory.AddRange(pendingSession.Where(p => !_hardenHistory.Any(h => h.ItemName == p.ItemName && h.Time == p.Time)).ToList());
                             SaveHistory();
 
                             if (resultRollback == DialogResult.Yes)

@@ -193,8 +193,13 @@ namespace WinSystemHarden
                 customTooltip.Draw += (s, e) =>
                 {
                     // The tooltip is owner-drawn, so the background, border, title and body are
-                    // all painted here.
-                    e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(0xF5, 0xF7, 0xFA)), e.Bounds);
+                    // all painted here. The handlers serve every target control, so the title and
+                    // body are split back out of the text registered for the control being shown.
+                    string[] parts = e.ToolTipText.Split(new[] { "\n\n" }, 2, StringSplitOptions.None);
+                    using (SolidBrush backBrush = new SolidBrush(Color.FromArgb(0xF5, 0xF7, 0xFA)))
+                    {
+                        e.Graphics.FillRectangle(backBrush, e.Bounds);
+                    }
                     using (Pen borderPen = new Pen(Color.FromArgb(0xDC, 0xE1, 0xEB), 1))
                     {
                         e.Graphics.DrawRectangle(borderPen, new Rectangle(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1));
@@ -202,7 +207,7 @@ namespace WinSystemHarden
                     using (Font titleFont = new Font("Segoe UI", 10, FontStyle.Bold))
                     using (SolidBrush titleBrush = new SolidBrush(Color.FromArgb(44, 62, 80)))
                     {
-                        e.Graphics.DrawString(title, titleFont, titleBrush, e.Bounds.X + 10, e.Bounds.Y + 12);
+                        e.Graphics.DrawString(parts[0], titleFont, titleBrush, e.Bounds.X + 10, e.Bounds.Y + 12);
                     }
                     using (Font contentFont = new Font("Segoe UI", 9, FontStyle.Regular))
                     {
@@ -211,7 +216,7 @@ namespace WinSystemHarden
                         float maxWidth = e.Bounds.Width - 20;
                         // Blocks are separated by a blank line. A block that starts with a plan
                         // name gets that plan's colour; any other block uses grey.
-                        string[] blocks = content.Split(new[] { "\n\n" }, StringSplitOptions.None);
+                        string[] blocks = parts[1].Split(new[] { "\n\n" }, StringSplitOptions.None);
                         foreach (string block in blocks)
                         {
                             Color lineColor = Color.FromArgb(80, 90, 100);
@@ -236,8 +241,13 @@ namespace WinSystemHarden
                 {
                     // Text is measured word-wrapped at 320 px. Width is at least 300, and 55 px is
                     // added to the height to make room for the title.
-                    var size = TextRenderer.MeasureText(content, new Font("Segoe UI", 9, FontStyle.Regular), new Size(320, 0), TextFormatFlags.WordBreak);
-                    e.ToolTipSize = new Size(Math.Max(300, size.Width + 30), size.Height + 55);
+                    // The body is the part of the control's registered text after the title.
+                    string body = customTooltip.GetToolTip(e.AssociatedControl).Split(new[] { "\n\n" }, 2, StringSplitOptions.None)[1];
+                    using (Font measureFont = new Font("Segoe UI", 9, FontStyle.Regular))
+                    {
+                        var size = TextRenderer.MeasureText(body, measureFont, new Size(320, 0), TextFormatFlags.WordBreak);
+                        e.ToolTipSize = new Size(Math.Max(300, size.Width + 30), size.Height + 55);
+                    }
                 };
             }
             // This combined text registers the tooltip for the target control.
@@ -252,8 +262,11 @@ namespace WinSystemHarden
             // Capture scroll position before clearing controls, restore after
             int savedScroll = pnlHarden.VerticalScroll.Value;
             // Everything is rebuilt from _hardenItems. The control lists are cleared so they only
-            // hold the current checkboxes.
+            // hold the current checkboxes, and the old cards are disposed with their children so
+            // their window handles are freed.
+            var oldCards = pnlHarden.Controls.Cast<Control>().ToList();
             pnlHarden.Controls.Clear();
+            foreach (var oldCard in oldCards) oldCard.Dispose();
             _hardenChecks.Clear();
             _groupCheckBoxes.Clear();
             int cardY = 105;

@@ -24,13 +24,13 @@ namespace WinSystemHarden
             {
                 case "Harden critical registry key permissions":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Hardening registry permissions...");
-                    string configPath = @"C:\Windows\System32\config";
+                    string configPath = Path.Combine(Environment.SystemDirectory, "config");
                     // The ACL is backed up before icacls runs so the backup holds the permissions
                     // as they were before the change; the timestamp keeps repeated runs from
                     // overwriting earlier backups.
                     string configAclBackup = BackupAcl(configPath, $"config_acl_{DateTime.Now:yyyyMMddHHmmss}.xml");
                     RunCmdWithHistory(
-                        @"icacls ""C:\Windows\System32\config"" /grant:r ""NT SERVICE\TrustedInstaller:(F)"" /deny Everyone:(W,DC,DE)",
+                        $@"icacls ""{configPath}"" /grant:r ""NT SERVICE\TrustedInstaller:(F)"" /deny Everyone:(W,DC,DE)",
                         "HardenRegistry", "Harden critical registry key permissions", "Permission", "", ""
                     );
                     if (!string.IsNullOrEmpty(configAclBackup))
@@ -297,11 +297,13 @@ namespace WinSystemHarden
 
                 case "Enable password complexity security policy":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Enabling password complexity...");
-                    object origComplex = SafeRegistryGetValueOrNull(RegistryHive.LocalMachine, lsaKey, "PasswordComplexity");
+                    // Windows keeps this in the local security policy, not in the registry, so it is
+                    // read and set through secedit. The rollback applies the value read before.
+                    int? origComplex = ReadPasswordComplexity();
                     RunCmdWithHistory(
-                        $@"reg add ""HKLM\{lsaKey}"" /v PasswordComplexity /t REG_DWORD /d 1 /f {GetRegViewArg()}",
-                        "PasswordComplexity", "Enable password complexity security policy", "RegistryValue",
-                        origComplex?.ToString() ?? "null", GenerateRollbackCmd(lsaKey, "PasswordComplexity", origComplex, "REG_DWORD")
+                        PasswordComplexityCommand(1),
+                        "PasswordComplexity", "Enable password complexity security policy", "SecurityPolicy",
+                        origComplex?.ToString() ?? "null", origComplex == null ? "" : PasswordComplexityCommand(origComplex.Value)
                     );
                     AddHardenLog("Enabled password complexity security policy", LogLevel.Info);
                     break;
@@ -424,6 +426,30 @@ namespace WinSystemHarden
             }
         }
 
+        // Password complexity is part of the local security policy. secedit exports that policy
+        // as an INF file whose [System Access] section holds "PasswordComplexity = 0" or "= 1".
+        // Returns null when no value could be read.
+        private int? ReadPasswordComplexity()
+        {
+            string exportPath = Path.Combine(_commonDataDir, "secpol_export.inf");
+            // An old export is removed first so a failed export is not read as this one.
+            if (File.Exists(exportPath)) File.Delete(exportPath);
+            RunCmd($"secedit /export /cfg \"{exportPath}\" /areas SECURITYPOLICY", 60, true);
+            string line = File.Exists(exportPath) ? File.ReadAllLines(exportPath).FirstOrDefault(l => l.StartsWith("PasswordComplexity")) : null;
+            return line == null ? (int?)null : int.Parse(line.Split('=')[1].Trim());
+        }
+
+        // Writes a security template that sets PasswordComplexity to the given value and returns
+        // the secedit command that applies it. The template stays in the data folder, so a
+        // rollback command can still apply it later.
+        private string PasswordComplexityCommand(int value)
+        {
+            string templatePath = Path.Combine(_commonDataDir, $"password_complexity_{value}.inf");
+            File.WriteAllText(templatePath, "[Unicode]\r\nUnicode=yes\r\n[System Access]\r\n" +
+                $"PasswordComplexity = {value}\r\n[Version]\r\nsignature=\"$CHICAGO$\"\r\nRevision=1\r\n", System.Text.Encoding.Unicode);
+            return $"secedit /configure /db \"{Path.Combine(_commonDataDir, "secedit.sdb")}\" /cfg \"{templatePath}\" /areas SECURITYPOLICY";
+        }
+
         // Walks a directory's ACL (explicit and inherited rules) and reports whether any Allow
         // rule grants rights to Everyone (S-1-1-0), BUILTIN\Users (S-1-5-32-545) or
         // NT AUTHORITY\Authenticated Users (S-1-5-11). Administrators, TrustedInstaller and
@@ -447,8 +473,10 @@ namespace WinSystemHarden
                     sid.IsWellKnown(WellKnownSidType.AuthenticatedUserSid);
                 if (!riskyIdentity) continue;
 
-                // Full control bits plus GENERIC_WRITE (0x40000000)
-                if ((fsRule.FileSystemRights & (FileSystemRights.FullControl | (FileSystemRights)0x40000000)) != 0)
+                // Write and delete rights, changing permissions or owner, plus GENERIC_ALL and
+                // GENERIC_WRITE (0x50000000); read and execute rights alone leave it locked.
+                if ((fsRule.FileSystemRights & (FileSystemRights.Write | FileSystemRights.Delete | FileSystemRights.DeleteSubdirectoriesAndFiles |
+                    FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000)) != 0)
                 {
                     return false;
                 }

@@ -845,13 +845,13 @@ namespace WinSystemHarden
                     {
                         try
                         {
-                            // The value is read from the Lsa registry key; only an explicit 1
-                            // passes.
-                            int? num16 = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Control\\Lsa", "PasswordComplexity", 0) as int?;
+                            // The value is read from the local security policy through secedit;
+                            // only an explicit 1 passes.
+                            int? num16 = ReadPasswordComplexity();
                             if (num16.GetValueOrDefault() == 1)
                             {
                                 num++;
-                                AddRollbackRecord(itemKey, hardenItemInfo2.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Lsa\" /v PasswordComplexity /t REG_DWORD /d 0 /f " + GetRegViewArg(), "0");
+                                AddRollbackRecord(itemKey, hardenItemInfo2.GroupKey, PasswordComplexityCommand(0), "0");
                                 flag = true;
                             }
                             else
@@ -919,8 +919,8 @@ namespace WinSystemHarden
                         try
                         {
                             // The check looks at write access on the hive directory on disk, not
-                            // at any registry key ACL. The path is fixed to drive C.
-                            if (Form1.IsWorldWriteLocked("C:\\Windows\\System32\\config"))
+                            // at any registry key ACL, under the system directory of this Windows.
+                            if (Form1.IsWorldWriteLocked(Path.Combine(Environment.SystemDirectory, "config")))
                             {
                                 num++;
                                 flag = true;

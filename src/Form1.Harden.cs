@@ -198,7 +198,7 @@ namespace WinSystemHarden
         }
 
         /// <summary>
-        /// Check whether a path has ACL restriction (WorldSid/Everyone has no FullControl allowed, or is denied)
+        /// Check whether a path has ACL restriction (WorldSid/Everyone is allowed no write right, or is denied writing)
         /// </summary>
         private static bool IsWorldWriteLocked(string path)
         {
@@ -214,12 +214,14 @@ namespace WinSystemHarden
             foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
                 var identity = rule.IdentityReference as SecurityIdentifier;
-                // Any rule that includes even one FullControl bit matches, so a Modify or Write
-                // rule for Everyone counts as a match too.
-                if (identity != null && identity.Equals(worldSid) && (rule.FileSystemRights & FileSystemRights.FullControl) != 0)
+                // An allow rule matches when it grants any write, delete, permission or owner
+                // right (or GENERIC_ALL / GENERIC_WRITE, 0x50000000), so read-only access does
+                // not; a deny rule counts only when it denies all the write rights.
+                if (identity != null && identity.Equals(worldSid) && (rule.FileSystemRights & (FileSystemRights.Write | FileSystemRights.Delete |
+                    FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000)) != 0)
                 {
                     if (rule.AccessControlType == AccessControlType.Deny)
-                        hasDenyWorld = true;
+                        hasDenyWorld |= (rule.FileSystemRights & FileSystemRights.Write) == FileSystemRights.Write;
                     else
                         hasAllowWorld = true;
                 }
@@ -463,9 +465,14 @@ namespace WinSystemHarden
                 string escapedBackup = backupFilePath.Replace("'", "''");
                 string escapedTarget = targetPath.Replace("'", "''");
 
-                // Import-Clixml returns a deserialized object; Set-Acl has to accept it as
-                // -AclObject for the restore to succeed.
-                string ps = $"$acl = Import-Clixml -LiteralPath '{escapedBackup}'; " +
+                // Import-Clixml returns a deserialized copy that Set-Acl does not take as
+                // -AclObject, so the target's live ACL is given the backup's access rules through
+                // the copy's SDDL and then written back. Any failed step stops the script, so the
+                // exit code is not 0 unless the ACL was written.
+                string ps = "$ErrorActionPreference = 'Stop'; " +
+                            $"$backup = Import-Clixml -LiteralPath '{escapedBackup}'; " +
+                            $"$acl = Get-Acl -LiteralPath '{escapedTarget}'; " +
+                            "$acl.SetSecurityDescriptorSddlForm($backup.Sddl, 'Access'); " +
                             $"Set-Acl -LiteralPath '{escapedTarget}' -AclObject $acl";
 
                 int exitCode = RunPowerShell(ps);
@@ -506,18 +513,11 @@ namespace WinSystemHarden
 
                 using (var proc = Process.Start(psi))
                 {
-                    try
-                    {
-                        // Output is read and thrown away only to drain the pipes; stdout is read
-                        // fully before stderr, so a child that fills the stderr buffer first can
-                        // stall until the timeout.
-                        string stdout = proc.StandardOutput.ReadToEnd();
-                        string stderr = proc.StandardError.ReadToEnd();
-                    }
-                    catch { }
+                    // Output is read in the background and thrown away only to drain the pipes,
+                    // so neither can fill up and the timeout starts at once.
+                    proc.StandardOutput.ReadToEndAsync();
+                    proc.StandardError.ReadToEndAsync();
 
-                    // The timeout starts only after both streams close, so a child that keeps its
-                    // pipes open can run past timeoutSeconds.
                     if (!proc.WaitForExit(timeoutSeconds * 1000))
                     {
                         try { proc.Kill(); proc.WaitForExit(1000); } catch { }
@@ -555,18 +555,20 @@ namespace WinSystemHarden
                 using (var proc = Process.Start(psi))
                 {
                     string stderr = "";
-                    try
-                    {
-                        proc.StandardOutput.ReadToEnd();
-                        stderr = proc.StandardError.ReadToEnd();
-                    }
-                    catch { }
+                    // Both pipes are read in the background so the timed wait starts at once.
+                    proc.StandardOutput.ReadToEndAsync();
+                    var stderrRead = proc.StandardError.ReadToEndAsync();
 
                     if (!proc.WaitForExit(timeoutSeconds * 1000))
                     {
                         try { proc.Kill(); proc.WaitForExit(1000); } catch { }
                         return -1;
                     }
+                    try
+                    {
+                        stderr = stderrRead.Result;
+                    }
+                    catch { }
                     // Stderr is logged only to the debug log, so PowerShell failures never show in
                     // the harden log.
                     if (proc.ExitCode != 0 && !string.IsNullOrEmpty(stderr))
@@ -602,12 +604,10 @@ namespace WinSystemHarden
                     string stdout = "";
                     string stderr = "";
 
-                    try
-                    {
-                        stdout = proc.StandardOutput.ReadToEnd();
-                        stderr = proc.StandardError.ReadToEnd();
-                    }
-                    catch { }
+                    // Both pipes are read in the background, so a child that fills one of them
+                    // cannot stall, and the timed wait starts at once.
+                    var stdoutRead = proc.StandardOutput.ReadToEndAsync();
+                    var stderrRead = proc.StandardError.ReadToEndAsync();
 
                     if (!proc.WaitForExit(timeoutSeconds * 1000))
                     {
@@ -623,6 +623,13 @@ namespace WinSystemHarden
                         catch { }
                         return;
                     }
+
+                    try
+                    {
+                        stdout = stdoutRead.Result;
+                        stderr = stderrRead.Result;
+                    }
+                    catch { }
 
                     // With logging off, a taskkill whose target process is absent returns quietly,
                     // skipping the stderr and output handling below.
@@ -1005,21 +1012,30 @@ namespace WinSystemHarden
                 exportEntries = _logEntries.Where(l => l.Category == category).ToList();
             }
 
-            if (isCsv)
+            // A file that cannot be written (locked, read-only, access denied) is reported, not
+            // thrown out of the menu item's handler.
+            try
             {
-                var lines = new List<string> { "Timestamp,Level,Category,Message" };
-                foreach (var entry in exportEntries)
+                if (isCsv)
                 {
-                    // Every field is quoted and inner quotes are doubled per CSV rules; for
-                    // example say "hi" becomes "say ""hi""".
-                    lines.Add($"\"{entry.Timestamp:yyyy-MM-dd HH:mm:ss}\",\"{entry.Level}\",\"{entry.Category}\",\"{entry.Message.Replace("\"", "\"\"")}\"");
+                    var lines = new List<string> { "Timestamp,Level,Category,Message" };
+                    foreach (var entry in exportEntries)
+                    {
+                        // Every field is quoted and inner quotes are doubled per CSV rules; for
+                        // example say "hi" becomes "say ""hi""".
+                        lines.Add($"\"{entry.Timestamp:yyyy-MM-dd HH:mm:ss}\",\"{entry.Level}\",\"{entry.Category}\",\"{entry.Message.Replace("\"", "\"\"")}\"");
+                    }
+                    File.WriteAllLines(sfd.FileName, lines, System.Text.Encoding.UTF8);
                 }
-                // File errors here are not caught and reach the caller of the menu item.
-                File.WriteAllLines(sfd.FileName, lines, System.Text.Encoding.UTF8);
+                else
+                {
+                    File.WriteAllLines(sfd.FileName, exportEntries.Select(e => e.ToString()), System.Text.Encoding.UTF8);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                File.WriteAllLines(sfd.FileName, exportEntries.Select(e => e.ToString()), System.Text.Encoding.UTF8);
+                MessageBox.Show("Export failed: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
 
             MessageBox.Show("Export successful:\n" + sfd.FileName, "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);

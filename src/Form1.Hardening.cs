@@ -78,6 +78,19 @@ namespace WinSystemHarden
                             itemKey, "RegistryValue", oldClientStart?.ToString() ?? "null",
                             GenerateRollbackCmd(clientPath, "Start", oldClientStart, "REG_DWORD"));
 
+                        // The Workstation service would not start with a disabled driver among its
+                        // dependencies, so MRxSmb10 is taken out of that list; rollback restores
+                        // the list as it was.
+                        var oldDepends = SafeRegistryGetValueOrNull(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\LanmanWorkstation", "DependOnService") as string[];
+                        if (oldDepends != null && oldDepends.Contains("MRxSmb10", StringComparer.OrdinalIgnoreCase))
+                        {
+                            RunCmdWithHistory(
+                                $"sc config lanmanworkstation depend= {string.Join("/", oldDepends.Where(d => !d.Equals("MRxSmb10", StringComparison.OrdinalIgnoreCase)))}",
+                                "SMB1_WorkstationDepend",
+                                itemKey, "ServiceConfig", string.Join("/", oldDepends),
+                                $"sc config lanmanworkstation depend= {string.Join("/", oldDepends)}");
+                        }
+
                         AddHardenLog("SMBv1 protocol disabled via registry (restart required to take full effect)", LogLevel.Info);
                     }
                     break;
@@ -401,9 +414,14 @@ namespace WinSystemHarden
                 case "Disable UPnP (prevent internal network scanning)":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Disabling UPnP Device Host...");
                     {
-                        // The missing flag is ignored, so the command runs and _actuallyChanged is
-                        // updated even when the service does not exist.
+                        // The out flag tells whether the service exists. When it does not, nothing
+                        // is run or recorded and _actuallyChanged is not updated, as for Telnet.
                         var upnpBefore = GetServiceStartTypeSnapshot("upnphost", out var _upnpMissing);
+                        if (!_upnpMissing)
+                        {
+                            AddHardenLog("UPnP Device Host not installed (already secure)", LogLevel.Info);
+                            break;
+                        }
                         RunCmdWithHistory(
                             "sc config upnphost start= disabled",
                             "upnphost", itemKey, "ServiceConfig", upnpBefore,

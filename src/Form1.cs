@@ -398,7 +398,7 @@ namespace WinSystemHarden
         private Color COLOR_BTN_DANGER = Color.FromArgb(231, 76, 60);
         private Color COLOR_BTN_INFO = Color.FromArgb(52, 152, 219);
         private const uint WM_CLOSE = 0x0010;
-        private const uint MF_BYPOSITION = 0x40;
+        private const uint MF_BYCOMMAND = 0x0;
         private const uint SC_MAXIMIZE = 0xF030;
         private const int GWL_STYLE = -16;
         private const int WS_MAXIMIZEBOX = 0x10000;
@@ -506,7 +506,7 @@ namespace WinSystemHarden
             // Reading this.Handle forces the window handle to be created here. Removing the
             // maximize menu entry and window style, together with equal minimum and maximum sizes,
             // keeps the window at 1000x650 even though its border is Sizable.
-            RemoveMenu(GetSystemMenu(this.Handle, false), SC_MAXIMIZE, MF_BYPOSITION);
+            RemoveMenu(GetSystemMenu(this.Handle, false), SC_MAXIMIZE, MF_BYCOMMAND);
             int style = GetWindowLong(this.Handle, GWL_STYLE);
             SetWindowLong(this.Handle, GWL_STYLE, style & ~WS_MAXIMIZEBOX);
             // Every group starts expanded. This state must be filled before InitHardenPage builds
@@ -607,7 +607,10 @@ namespace WinSystemHarden
                     proc.WaitForExit(10000);
                     if (proc.ExitCode != 0)
                     {
+                        // Without ownership the ACL steps below cannot succeed, so they are skipped.
                         string error = proc.StandardError.ReadToEnd();
+                        AddHardenLog($"⚠️ takeown returned error: {error}", LogLevel.Warning);
+                        return;
                     }
                 }
                 string resetCmd = $"icacls \"{dirPath}\" /reset /t";
@@ -738,9 +741,9 @@ namespace WinSystemHarden
         }
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Timers are stopped and data is saved only when the user closes the window. Shutdown
-            // and other close reasons skip all of this.
-            if (e.CloseReason == CloseReason.UserClosing)
+            // Timers are stopped and data is saved when the user closes the window, and when
+            // Windows shuts down or the user logs off. Other close reasons skip all of this.
+            if (e.CloseReason == CloseReason.UserClosing || e.CloseReason == CloseReason.WindowsShutDown)
             {
                 // Both timers are stopped before the final flush so no tick can write logs at the
                 // same time as the flush.

@@ -16,6 +16,7 @@ namespace Tests
         private const string SystemPolicies = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
         private const string ScriptHost = @"SOFTWARE\Microsoft\Windows Script Host\Settings";
         private const string RemoteRegistry = @"SYSTEM\CurrentControlSet\Services\remoteregistry";
+        private const string Workstation = @"SYSTEM\CurrentControlSet\Services\lanmanworkstation";
         private const string StandIn = @"SOFTWARE\HostStandIn\";
         private const string AuditGuid = "{0cce9236-69ae-11d9-bed3-505054503030}";
         private const string Rdp = "Disable Remote Desktop (RDP 3389)";
@@ -51,28 +52,36 @@ namespace Tests
             AppSession.SetValue(StandIn + "ServiceState", "remoteregistry", 1);
             AppSession.SetValue(StandIn + "Accounts", "Guest", 1);
             AppSession.SetValue(StandIn + "Boot", "nx", "AlwaysOff");
+            string[] depends = { "Bowser", "MRxSmb10", "MRxSmb20", "NSI" };
+            AppSession.SetValue(Workstation, "Start", 2);
+            AppSession.SetValue(Workstation, "DependOnService", depends);
             using (var app = new AppSession("Yes", "Yes"))
             {
                 string summary = app.ApplyCustom(Rdp, "Disable Remote Registry (prevent remote tampering)", "Disable Guest account",
-                    "Enable security audit policy", "Enable Data Execution Prevention (DEP)");
-                Assert.Equal("Hardening Complete: 5 hardening item(s) processed.\n\n✅ Success: 5", summary);
+                    "Enable security audit policy", "Enable Data Execution Prevention (DEP)",
+                    "Disable high-risk SMBv1 protocol (prevent vulnerability attacks)", "Enable password complexity security policy");
+                Assert.Equal("Hardening Complete: 7 hardening item(s) processed.\n\n✅ Success: 7", summary);
                 Assert.Equal(1, AppSession.GetValue(TerminalServer, "fDenyTSConnections"));
                 Assert.Equal(4, AppSession.GetValue(RemoteRegistry, "Start"));
                 Assert.Equal(0, AppSession.GetValue(StandIn + "ServiceState", "remoteregistry"));
                 Assert.Equal(0, AppSession.GetValue(StandIn + "Accounts", "Guest"));
                 Assert.Equal(3, AppSession.GetValue(StandIn + "AuditPolicy", AuditGuid));
                 Assert.Equal("OptIn", AppSession.GetValue(StandIn + "Boot", "nx"));
+                // The Workstation service no longer depends on the disabled SMBv1 driver, and the
+                // policy is set where secedit keeps it.
+                Assert.Equal(new[] { "Bowser", "MRxSmb20", "NSI" }, AppSession.GetValue(Workstation, "DependOnService"));
+                Assert.Equal(1, AppSession.GetValue(StandIn + "SecurityPolicy", "PasswordComplexity"));
 
                 // Yes to the restart prompt starts the shutdown stand-in and clears the pending restart.
                 Assert.Contains("🔄 System restart initiated...", app.LogMessages());
                 Assert.False(app.Form.Config.PendingRebootRequired);
 
-                app.PumpUntil(() => app.Get<Label>("lblTopThisSession").Text == "This Session: 5 items");
-                Assert.Equal("Total Hardened: 5 items", app.Get<Label>("lblTopTotalApplied").Text);
+                app.PumpUntil(() => app.Get<Label>("lblTopThisSession").Text == "This Session: 7 items");
+                Assert.Equal("Total Hardened: 7 items", app.Get<Label>("lblTopTotalApplied").Text);
                 Assert.Equal("Status: Ready", app.Get<Label>("lblTopStatus").Text);
                 app.Get<Button>("btnRollback").PerformClick();
                 TreeNode timePoint = History(app).Nodes.Cast<TreeNode>().Single();
-                Assert.EndsWith("- 5 hardening item(s)", timePoint.Text);
+                Assert.EndsWith("- 7 hardening item(s)", timePoint.Text);
 
                 // Clear Selection turns the rollback off again.
                 History(app).SelectedNode = timePoint;
@@ -82,13 +91,15 @@ namespace Tests
 
                 app.Answer("Yes", "Yes");
                 RollBack(app, timePoint);
-                Assert.Contains(app.Dialogs, d => d.StartsWith("Rollback Result: Rollback completed!") && d.EndsWith("✅ Success: 5"));
+                Assert.Contains(app.Dialogs, d => d.StartsWith("Rollback Result: Rollback completed!") && d.EndsWith("✅ Success: 7"));
                 Assert.Null(AppSession.GetValue(TerminalServer, "fDenyTSConnections"));
                 Assert.Equal(2, AppSession.GetValue(RemoteRegistry, "Start"));
                 Assert.Equal(1, AppSession.GetValue(StandIn + "ServiceState", "remoteregistry"));
                 Assert.Equal(1, AppSession.GetValue(StandIn + "Accounts", "Guest"));
                 Assert.Equal(0, AppSession.GetValue(StandIn + "AuditPolicy", AuditGuid));
                 Assert.Equal("AlwaysOff", AppSession.GetValue(StandIn + "Boot", "nx"));
+                Assert.Equal(depends, AppSession.GetValue(Workstation, "DependOnService"));
+                Assert.Equal(0, AppSession.GetValue(StandIn + "SecurityPolicy", "PasswordComplexity"));
                 Assert.All(app.Get<List<HardenRecord>>("_hardenHistory"), r => Assert.True(r.IsRolledBack));
                 Assert.Equal("No hardening history available", History(app).Nodes.Cast<TreeNode>().Single().Text);
                 Assert.Equal("Total Hardened: 0 items", app.Get<Label>("lblTopTotalApplied").Text);
@@ -201,6 +212,19 @@ namespace Tests
                     Assert.Equal(new[] { Rdp }, History(app).Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
                     Assert.False(File.Exists(Path.Combine(AppSession.DataDir, "session.lock")));
                 }
+            }
+        }
+
+        [Fact]
+        public void ACommandThatHangsIsStoppedAtItsTimeout()
+        {
+            AppSession.Reset();
+            using (var app = new AppSession())
+            {
+                var started = DateTime.Now;
+                app.Call("RunCmd", "sleep 30", 1, true);
+                Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10));
+                Assert.Contains("⚠️ Command timed out after 1s: sleep 30", app.LogMessages());
             }
         }
 

@@ -59,11 +59,14 @@ namespace Tests
                 CheckBox group = app.Get<List<CheckBox>>("_groupCheckBoxes").Single(c => (string)c.Tag == "Account Policy");
                 Assert.Equal(CheckState.Indeterminate, group.CheckState);
 
-                // A left press on the group box checks the whole group.
+                // A left press on the group box checks the whole group; the rebuilt menu
+                // replaces the old cards, which are disposed.
+                Control oldCard = app.Get<Panel>("pnlHarden").Controls[0];
                 typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(group, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
                 Assert.Contains(Labels(app.Get<Panel>("pnlHarden")), t => t == "Account Policy (8/8)");
                 Assert.Equal(8, Checks().Count(c => c.Checked));
+                Assert.True(oldCard.IsDisposed);
             }
         }
 
@@ -130,6 +133,11 @@ namespace Tests
                 string[] csvLines = File.ReadAllLines(csv);
                 Assert.Equal("Timestamp,Level,Category,Message", csvLines[0]);
                 Assert.Contains(csvLines, l => l.EndsWith("\"Info\",\"Harden\",\"entry for the log test\""));
+
+                // A file that cannot be written is reported.
+                Directory.Delete(AppSession.ExportDir, true);
+                app.Call("ExportLog", false);
+                Assert.Contains(app.Dialogs, d => d.StartsWith("Error: Export failed: "));
 
                 app.Get<Button>("btnLog").PerformClick();
                 app.Get<Button>("btnClearLog").PerformClick();

@@ -1,11 +1,14 @@
-// Stand-ins for the Windows commands that the program starts: reg, sc, net, auditpol, bcdedit and
-// shutdown. stubs/bin/hostcmd runs this with the command's name first. They change Mono's
-// registry, the one Form1 reads: services are HKLM\SYSTEM\CurrentControlSet\Services\<name> with
-// a Start value, as on Windows; what Windows keeps elsewhere (running state, accounts, audit
-// policy, boot settings) is kept under HKLM\SOFTWARE\HostStandIn. shutdown restarts nothing.
+// Stand-ins for the Windows commands that the program starts: reg, sc, net, auditpol, bcdedit,
+// secedit and shutdown. stubs/bin/hostcmd runs this with the command's name first. They change
+// Mono's registry, the one Form1 reads: services are HKLM\SYSTEM\CurrentControlSet\Services\<name>
+// with a Start value, as on Windows; what Windows keeps elsewhere (running state, accounts, audit
+// policy, boot settings, security policy) is kept under HKLM\SOFTWARE\HostStandIn. shutdown
+// restarts nothing.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.Win32;
 
 namespace HostCommands
@@ -28,6 +31,7 @@ namespace HostCommands
                 case "net": return Net(rest);
                 case "auditpol": return AuditPol(rest);
                 case "bcdedit": return BcdEdit(rest);
+                case "secedit": return SecEdit(rest);
                 case "shutdown": return Shutdown(rest);
                 default: return Fail($"Unknown command '{command}'.", 1);
             }
@@ -117,7 +121,7 @@ namespace HostCommands
             }
         }
 
-        // sc qc <svc>, sc query <svc>, sc config <svc> start= <type>
+        // sc qc <svc>, sc query <svc>, sc config <svc> start= <type>, sc config <svc> depend= <a/b/c>
         private static int Sc(string[] args)
         {
             if (args.Length < 2) return Fail("[SC] Invalid syntax.", 1);
@@ -143,6 +147,15 @@ namespace HostCommands
                     Console.WriteLine(IsRunning(service) ? "        STATE              : 4  RUNNING" : "        STATE              : 1  STOPPED");
                     return 0;
                 case "config":
+                    if (args.Length > 3 && args[2] == "depend=")
+                    {
+                        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + service, true))
+                        {
+                            key.SetValue("DependOnService", args[3].Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries), RegistryValueKind.MultiString);
+                        }
+                        Console.WriteLine("[SC] ChangeServiceConfig SUCCESS");
+                        return 0;
+                    }
                     int index = args.Length > 3 && args[2] == "start=" ? Array.IndexOf(StartNames, args[3].ToLowerInvariant()) : -1;
                     if (index < 0) return Fail("[SC] Invalid syntax.", 1);
                     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + service, true))
@@ -234,6 +247,42 @@ namespace HostCommands
                 return 0;
             }
             return Fail("The parameter is incorrect.", 1);
+        }
+
+        // secedit /export /cfg <file> /areas SECURITYPOLICY, secedit /configure /db <db> /cfg <file>
+        // /areas SECURITYPOLICY: the [System Access] values (PasswordComplexity) are kept under
+        // HostStandIn\SecurityPolicy. The file path is taken as it is, since on Linux it starts
+        // with "/".
+        private static int SecEdit(string[] args)
+        {
+            int cfgAt = Array.IndexOf(args, "/cfg") + 1;
+            if (cfgAt == 0 || cfgAt >= args.Length) return Fail("The parameter is incorrect.", 87);
+            string cfg = args[cfgAt];
+            if (args[0].Equals("/export", StringComparison.OrdinalIgnoreCase))
+            {
+                int complexity;
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StandInKey + "SecurityPolicy"))
+                {
+                    complexity = key?.GetValue("PasswordComplexity") as int? ?? 0;
+                }
+                File.WriteAllText(cfg, "[Unicode]\r\nUnicode=yes\r\n[System Access]\r\n" +
+                    $"PasswordComplexity = {complexity}\r\n[Version]\r\nsignature=\"$CHICAGO$\"\r\nRevision=1\r\n", Encoding.Unicode);
+            }
+            else if (args[0].Equals("/configure", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!File.Exists(cfg)) return Fail("The system cannot find the file specified.", 2);
+                string section = "";
+                foreach (string line in File.ReadAllLines(cfg))
+                {
+                    if (line.StartsWith("[")) section = line.Trim();
+                    else if (section == "[System Access]" && line.Contains("="))
+                        SetStandInValue("SecurityPolicy", line.Split('=')[0].Trim(), int.Parse(line.Split('=')[1].Trim()));
+                }
+            }
+            else
+                return Fail("The parameter is incorrect.", 87);
+            Console.WriteLine("The task has completed successfully.");
+            return 0;
         }
 
         // shutdown /r /t N /c "comment": says what was asked; nothing is restarted.

@@ -450,6 +450,12 @@ namespace WinSystemHarden
             return $"secedit /configure /db \"{Path.Combine(_commonDataDir, "secedit.sdb")}\" /cfg \"{templatePath}\" /areas SECURITYPOLICY";
         }
 
+        // Rights that let a holder change a directory: write and delete rights, changing
+        // permissions or owner, plus GENERIC_ALL and GENERIC_WRITE (0x50000000). Read and execute
+        // rights are not among them.
+        private const FileSystemRights WriteRights = FileSystemRights.Write | FileSystemRights.Delete | FileSystemRights.DeleteSubdirectoriesAndFiles |
+            FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000;
+
         // Walks a directory's ACL (explicit and inherited rules) and reports whether any Allow
         // rule grants rights to Everyone (S-1-1-0), BUILTIN\Users (S-1-5-32-545) or
         // NT AUTHORITY\Authenticated Users (S-1-5-11). Administrators, TrustedInstaller and
@@ -473,10 +479,8 @@ namespace WinSystemHarden
                     sid.IsWellKnown(WellKnownSidType.AuthenticatedUserSid);
                 if (!riskyIdentity) continue;
 
-                // Write and delete rights, changing permissions or owner, plus GENERIC_ALL and
-                // GENERIC_WRITE (0x50000000); read and execute rights alone leave it locked.
-                if ((fsRule.FileSystemRights & (FileSystemRights.Write | FileSystemRights.Delete | FileSystemRights.DeleteSubdirectoriesAndFiles |
-                    FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000)) != 0)
+                // Read and execute rights alone leave it locked.
+                if ((fsRule.FileSystemRights & WriteRights) != 0)
                 {
                     return false;
                 }

@@ -214,11 +214,9 @@ namespace WinSystemHarden
             foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
                 var identity = rule.IdentityReference as SecurityIdentifier;
-                // An allow rule matches when it grants any write, delete, permission or owner
-                // right (or GENERIC_ALL / GENERIC_WRITE, 0x50000000), so read-only access does
-                // not; a deny rule counts only when it denies all the write rights.
-                if (identity != null && identity.Equals(worldSid) && (rule.FileSystemRights & (FileSystemRights.Write | FileSystemRights.Delete |
-                    FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000)) != 0)
+                // An allow rule matches when it grants any of WriteRights, so read-only access
+                // does not; a deny rule counts only when it denies all the write rights.
+                if (identity != null && identity.Equals(worldSid) && (rule.FileSystemRights & WriteRights) != 0)
                 {
                     if (rule.AccessControlType == AccessControlType.Deny)
                         hasDenyWorld |= (rule.FileSystemRights & FileSystemRights.Write) == FileSystemRights.Write;

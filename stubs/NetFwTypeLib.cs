@@ -1,6 +1,6 @@
 // Stand-in for NetFwTypeLib, Windows' firewall COM interop assembly, which no package registry
-// serves. It holds only what the port checks in Form1.5.cs use. Under Mono the COM object itself
-// cannot be activated, so those checks report that error.
+// serves. It holds only what the port checks in Form1.Verification.cs use. Under Mono the COM
+// object itself cannot be activated, so those checks report that error.
 using System.Collections;
 
 namespace NetFwTypeLib

@@ -196,7 +196,7 @@ namespace WinSystemHarden
                     // all painted here. The handlers serve every target control, so the title and
                     // body are split back out of the text registered for the control being shown.
                     string[] parts = e.ToolTipText.Split(new[] { "\n\n" }, 2, StringSplitOptions.None);
-                    using (SolidBrush backBrush = new SolidBrush(Color.FromArgb(0xF5, 0xF7, 0xFA)))
+                    using (SolidBrush backBrush = new SolidBrush(COLOR_BG))
                     {
                         e.Graphics.FillRectangle(backBrush, e.Bounds);
                     }
@@ -271,8 +271,7 @@ namespace WinSystemHarden
             _groupCheckBoxes.Clear();
             int cardY = 105;
             int cardX = 28;
-            int cardPad = CONTENT_PADDING;
-            int cardWidth = ContentWidth - cardX - cardPad;
+            int cardWidth = ContentWidth - cardX - CONTENT_PADDING;
 
             foreach (var group in _hardenItems)
             {
@@ -395,10 +394,10 @@ namespace WinSystemHarden
                 {
                     foreach (var item in group.Value)
                     {
-                        var hardenKey = item.Key;
+                        var displayText = item.Key;
 
                         // Items without compatibility risk
-                        bool isFixedGroup = new string[]
+                        bool isNoRiskItem = new string[]
                         {
                             "Block high-risk port 445 (SMB ransomware entry)",
                             "Block high-risk ports 135/139 (network vulnerabilities)",
@@ -432,47 +431,46 @@ namespace WinSystemHarden
 
                         // Risky items get a short hint appended for display only. Unlisted risky
                         // keys fall to the generic hint.
-                        if (!isFixedGroup)
+                        if (!isNoRiskItem)
                         {
                             // Append compatibility risk hint
                             switch (item.Key)
                             {
                                 case "Disable NetBIOS over TCP/IP":
-                                    hardenKey += "  (May break legacy LAN)";
+                                    displayText += "  (May break legacy LAN)";
                                     break;
                                 case "Disable default system shares C$/ADMIN$":
-                                    hardenKey += "  (May break enterprise mgmt)";
+                                    displayText += "  (May break enterprise mgmt)";
                                     break;
                                 case "Disable Windows Script Host (WSH)":
-                                    hardenKey += "  (May break old installers)";
+                                    displayText += "  (May break old installers)";
                                     break;
                                 case "Disable UPnP (prevent internal network scanning)":
-                                    hardenKey += "  (May affect port mapping)";
+                                    displayText += "  (May affect port mapping)";
                                     break;
                                 case "Enable LSA Protection (RunAsPPL)":
-                                    hardenKey += "  (High risk to old drivers)";
+                                    displayText += "  (High risk to old drivers)";
                                     break;
                                 case "Set PowerShell execution policy to RemoteSigned":
-                                    hardenKey += "  (May block scripts)";
+                                    displayText += "  (May block scripts)";
                                     break;
                                 case "Restrict anonymous access to named pipes and shares":
-                                    hardenKey += "  (May affect legacy network)";
+                                    displayText += "  (May affect legacy network)";
                                     break;
                                 case "Enable password complexity security policy":
-                                    hardenKey += "  (Complex passwords required)";
+                                    displayText += "  (Complex passwords required)";
                                     break;
                                 case "Enable 5-minute auto lock screen (prevent unattended access)":
-                                    hardenKey += "  (May interrupt tasks)";
+                                    displayText += "  (May interrupt tasks)";
                                     break;
                                 default:
-                                    hardenKey += "  (Compatibility risk)";
+                                    displayText += "  (Compatibility risk)";
                                     break;
                             }
                         }
 
                         // The display text may carry a hint, but Tag keeps the raw key so
                         // dictionary lookups still match.
-                        var displayText = hardenKey;
                         CheckBox chk = new CheckBox()
                         {
                             Text = displayText,
@@ -484,12 +482,12 @@ namespace WinSystemHarden
                         };
 
                         // Risky items: text shown in a separate warm-gold label
-                        if (!isFixedGroup)
+                        if (!isNoRiskItem)
                         {
                             // The text moves to a coloured label placed 17 px right, past the box
                             // glyph, because the checkbox text cannot take its own colour here.
                             chk.Text = ""; // Clear checkbox text, the label displays it
-                            Label lblNonGlobalColor = new Label()
+                            Label lblRiskText = new Label()
                             {
                                 Text = displayText,
                                 Location = new Point(25 + 17, itemY + 7),
@@ -499,16 +497,16 @@ namespace WinSystemHarden
                             };
                             // The label only toggles while the box is enabled, so locked preset
                             // plans cannot be changed through it.
-                            lblNonGlobalColor.Click += (s, e) => { if (chk.Enabled) chk.Checked = !chk.Checked; };
-                            pnlCardContent.Controls.Add(lblNonGlobalColor);
+                            lblRiskText.Click += (s, e) => { if (chk.Enabled) chk.Checked = !chk.Checked; };
+                            pnlCardContent.Controls.Add(lblRiskText);
                         }
                         chk.CheckedChanged += (s, e) =>
                         {
                             var chkBox = s as CheckBox;
-                            string itemKeyAssign = chkBox.Tag.ToString();
+                            string itemKey = chkBox.Tag.ToString();
                             // The update goes through Tag, not the text, because the text may
                             // carry a hint or be empty.
-                            _hardenItems[group.Key][itemKeyAssign] = chkBox.Checked;
+                            _hardenItems[group.Key][itemKey] = chkBox.Checked;
                             // Only the group box and the title count are patched here, with no
                             // full rebuild, so the checkbox being clicked is kept.
                             RefreshHardenGroupCheckState(group.Key);
@@ -535,9 +533,7 @@ namespace WinSystemHarden
             var cmbPlan = pnlHardenTopBar.Controls.OfType<ComboBox>().FirstOrDefault();
             if (cmbPlan != null)
             {
-                string selectedPlan = cmbPlan.Text;
-                bool isCustom = selectedPlan == "Custom Hardening";
-                SetAllHardenCheckEnable(isCustom);
+                SetAllHardenCheckEnable(cmbPlan.Text == "Custom Hardening");
             }
         }
 
@@ -562,11 +558,11 @@ namespace WinSystemHarden
                 // content layer, then title panel, then group checkbox.
                 if (control is Panel pnlCard)
                 {
-                    foreach (Control cColor in pnlCard.Controls)
+                    foreach (Control cardChild in pnlCard.Controls)
                     {
-                        if (cColor is Panel cNextContentLayer)
+                        if (cardChild is Panel pnlCardContent)
                         {
-                            foreach (Control cTitle in cNextContentLayer.Controls)
+                            foreach (Control cTitle in pnlCardContent.Controls)
                             {
                                 if (cTitle is Panel pnlTitle)
                                 {

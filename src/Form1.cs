@@ -142,8 +142,7 @@ namespace WinSystemHarden
         }
         private bool IsWindows11()
         {
-            WindowsVersion ver = GetWindowsVersion();
-            return ver == WindowsVersion.Windows11;
+            return GetWindowsVersion() == WindowsVersion.Windows11;
         }
         private string GenerateHardenResultMessage(int totalItems, int successCount, int failedCount, int skippedCount, 
             string skipReasons = "", string failReasons = "")
@@ -592,7 +591,7 @@ namespace WinSystemHarden
                 // ACL is then reset, inheritance is removed, and only SYSTEM and Administrators
                 // are granted full control. Last, Everyone is denied delete and delete-child.
                 string takeownCmd = $"takeown /f \"{dirPath}\"";
-                var psi1 = new ProcessStartInfo("cmd.exe", $"/c {takeownCmd}")
+                var psiTakeown = new ProcessStartInfo("cmd.exe", $"/c {takeownCmd}")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false,
@@ -600,7 +599,7 @@ namespace WinSystemHarden
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 };
-                using (var proc = Process.Start(psi1))
+                using (var proc = Process.Start(psiTakeown))
                 {
                     // ExitCode throws if the process has not exited within the 10 s wait. The
                     // outer catch then logs a warning and skips every remaining step.
@@ -614,7 +613,7 @@ namespace WinSystemHarden
                     }
                 }
                 string resetCmd = $"icacls \"{dirPath}\" /reset /t";
-                var psi2 = new ProcessStartInfo("cmd.exe", $"/c {resetCmd}")
+                var psiReset = new ProcessStartInfo("cmd.exe", $"/c {resetCmd}")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false,
@@ -622,7 +621,7 @@ namespace WinSystemHarden
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 };
-                using (var proc = Process.Start(psi2))
+                using (var proc = Process.Start(psiReset))
                 {
                     proc.WaitForExit(10000);
                     if (proc.ExitCode != 0)
@@ -631,7 +630,7 @@ namespace WinSystemHarden
                     }
                 }
                 string deInheritCmd = $"icacls \"{dirPath}\" /inheritance:r";
-                var psi3 = new ProcessStartInfo("cmd.exe", $"/c {deInheritCmd}")
+                var psiDeInherit = new ProcessStartInfo("cmd.exe", $"/c {deInheritCmd}")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false,
@@ -639,9 +638,9 @@ namespace WinSystemHarden
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 };
-                using (var proc = Process.Start(psi3)) { proc.WaitForExit(10000); }
+                using (var proc = Process.Start(psiDeInherit)) { proc.WaitForExit(10000); }
                 string grantCmd = $"icacls \"{dirPath}\" /grant:r SYSTEM:(OI)(CI)F /grant:r Administrators:(OI)(CI)F";
-                var psi4 = new ProcessStartInfo("cmd.exe", $"/c {grantCmd}")
+                var psiGrant = new ProcessStartInfo("cmd.exe", $"/c {grantCmd}")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false,
@@ -649,7 +648,7 @@ namespace WinSystemHarden
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 };
-                using (var proc = Process.Start(psi4)) { proc.WaitForExit(10000); }
+                using (var proc = Process.Start(psiGrant)) { proc.WaitForExit(10000); }
                 // Everyone includes administrators, and deny entries take precedence over allow
                 // entries. So while this entry stands, no account can delete the folder or the
                 // files in it.

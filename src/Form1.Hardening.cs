@@ -9,7 +9,7 @@ namespace WinSystemHarden
 {
     public partial class Form1
     {
-        // v1.4.0 -- Network security (firewall / SMB / LLMNR / NetBIOS / shares / RDP / WiFi-Sense)
+        // Network security (firewall / SMB / LLMNR / NetBIOS / shares / RDP / WiFi-Sense)
         private void ExecuteNetworkSecurityItem(string itemKey, ProgressForm progressForm, int completedItems, int totalItems)
         {
             switch (itemKey)
@@ -125,7 +125,8 @@ namespace WinSystemHarden
                 case "Disable NetBIOS over TCP/IP":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Disabling NetBIOS...");
                     {
-                        // 遍历所有 TCP/IP 接口，避免硬编码单一 GUID 导致未禁用
+                        // Every TCP/IP interface is walked; one hard-coded GUID would leave the other
+                        // interfaces enabled.
                         var netbtPath = @"SYSTEM\CurrentControlSet\Services\NetBT\Parameters\Interfaces";
                         var disabledCount = 0;
                         // The key is opened in the native registry view so a 32-bit process lists
@@ -229,7 +230,7 @@ namespace WinSystemHarden
             }
         }
 
-        // v1.4.0 -- Service hardening (Remote Registry / Telnet / Remote Assistance / WSH / UPnP / DiagTrack)
+        // Service hardening (Remote Registry / Telnet / Remote Assistance / WSH / UPnP / DiagTrack)
         private void ExecuteServiceHardeningItem(string itemKey, ProgressForm progressForm, int completedItems, int totalItems)
         {
             switch (itemKey)

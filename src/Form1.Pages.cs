@@ -29,7 +29,7 @@ namespace WinSystemHarden
         /// </summary>
         private void SwitchPage(string page)
         {
-            //隐藏所有页面
+            // hide all pages
             pnlHarden.Visible = false;
             pnlRollback.Visible = false;
             pnlLog.Visible = false;
@@ -41,7 +41,7 @@ namespace WinSystemHarden
                 pnlHardenTopBar.Visible = false; 
             }
 
-            //显示目标页面
+            // show the target page
             switch (page)
             {
                 case "Hardening":
@@ -62,7 +62,7 @@ namespace WinSystemHarden
                     break;
                 case "About":
                     pnlAbout.Visible = true;
-                    UpdateLicenseUI();  // 显示授权状态
+                    UpdateLicenseUI();  // show the licence status
                     break;
             }
 
@@ -143,7 +143,6 @@ namespace WinSystemHarden
             // The total counts history records that are not rolled back, so it drops after a
             // rollback. The session count is kept separately.
             int totalApplied = _hardenHistory.Count(r => !r.IsRolledBack);
-            int sessionApplied = _thisSessionHardenedCount;
             
             string status;
             Color statusColor;
@@ -169,7 +168,7 @@ namespace WinSystemHarden
             
             lblTopStatus.Text = "Status: " + status;
             lblTopStatus.ForeColor = statusColor;
-            lblTopThisSession.Text = $"This Session: {sessionApplied} items";
+            lblTopThisSession.Text = $"This Session: {_thisSessionHardenedCount} items";
             lblTopTotalApplied.Text = $"Total Hardened: {totalApplied} items";
         }
 
@@ -225,7 +224,7 @@ namespace WinSystemHarden
             lblInfoIcon.Location = new Point(165, 38);
             lblInfoIcon.Size = new Size(32, 32);
             lblInfoIcon.Font = new Font("Segoe UI", 12, FontStyle.Bold);
-            lblInfoIcon.ForeColor = Color.FromArgb(52, 152, 219);
+            lblInfoIcon.ForeColor = COLOR_BTN_INFO;
             lblInfoIcon.Cursor = Cursors.Hand;
             pnlHardenTopBar.Controls.Add(lblInfoIcon);
             
@@ -263,7 +262,7 @@ namespace WinSystemHarden
             Label lblNote = new Label();
             lblNote.Text = "Note: 33 hardening measures covering network, service, system, account and permission, inspired by CIS/NSA.";
             lblNote.Location = new Point(25, 75);
-            lblNote.Size = new Size(770, 22);
+            lblNote.Size = new Size(ContentWidth, 22);
             lblNote.Font = new Font("Segoe UI", 9.5f);
             lblNote.ForeColor = Color.FromArgb(50, 50, 50);
             lblNote.AutoSize = false;
@@ -349,7 +348,7 @@ namespace WinSystemHarden
                 // Add items as direct children - flat structure
                 foreach (HardenRecord record in sessionRecords)
                 {
-                    TreeNode itemNode = new TreeNode($"{record.ItemName}")
+                    TreeNode itemNode = new TreeNode(record.ItemName)
                     {
                         Tag = null,
                         ForeColor = Color.FromArgb(80, 80, 80)
@@ -388,7 +387,7 @@ namespace WinSystemHarden
             btnRollbackSelected.Text = "↩️  Rollback Selected and Later";
             btnRollbackSelected.Location = new Point(rollbackBtnLeft, y + 10);
             btnRollbackSelected.Size = new Size(rollbackBtnWidth, btnHeight);
-            btnRollbackSelected.BackColor = Color.FromArgb(231, 76, 60);
+            btnRollbackSelected.BackColor = COLOR_BTN_DANGER;
             btnRollbackSelected.ForeColor = Color.White;
             btnRollbackSelected.FlatStyle = FlatStyle.Flat;
             btnRollbackSelected.Font = new Font("Segoe UI", 9, FontStyle.Bold);

@@ -66,7 +66,7 @@ namespace WinSystemHarden
                     break;
             }
 
-            // adjusted nav button colors - active navy, others transparent
+            // nav button colors - the active page highlighted, others transparent
             foreach (Control ctrl in panelNav.Controls)
             {
                 if (ctrl is Button navBtn)
@@ -95,7 +95,6 @@ namespace WinSystemHarden
             lblTopStatus = new Label();
             lblTopStatus.Text = "Status: Ready";
             lblTopStatus.ForeColor = Color.FromArgb(200, 200, 200);
-            // upsized font, moved right a bit from edge
             lblTopStatus.Location = new Point(35, 25);
             lblTopStatus.Size = new Size(280, 20);
             lblTopStatus.AutoSize = false; // use fixed size so no truncation
@@ -209,7 +208,7 @@ namespace WinSystemHarden
             pnlHardenTopBar.Visible = false;
             pnlHardenTopBar.Name = "pnlHardenTopBar";
             
-            // plan label (moved left)
+            // plan label
             Label lblPlanLabel = new Label();
             lblPlanLabel.Text = "Hardening Plan";
             lblPlanLabel.Location = new Point(23, 35);
@@ -234,7 +233,7 @@ namespace WinSystemHarden
                 "Deep (33 Rules): Some rules might cause compatibility issues. Use with caution.\n\n" +
                 "Custom: Pick your own rules. Best for users who know what they're doing.");
             
-            // combobox - moved to x:200
+            // combobox
             ComboBox cmbHardenPlan = new ComboBox();
             cmbHardenPlan.Location = new Point(NAV_WIDTH, 37);
             cmbHardenPlan.Size = new Size(155, 32);

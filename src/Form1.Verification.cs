@@ -63,20 +63,22 @@ namespace WinSystemHarden
                     _hardenHistory.RemoveAt(0);
                 }
                 SaveHistory();
-                // The skipped and failure lines gathered here both go to
-                // GenerateHardenResultMessage.
-                int successCount = 0;
-                int failedCount = 0;
-                int skippedCount = 0;
-                string skipReasons = "";
-                string failReasons = "";
+                // num counts verified successes, num2 counts failures and num3 counts items
+                // skipped as already compliant. text gathers the skipped lines and text2 the
+                // failure lines; both go to GenerateHardenResultMessage.
+                int num = 0;
+                int num2 = 0;
+                int num3 = 0;
+                string text = "";
+                string text2 = "";
                 foreach (HardenItemInfo hardenItemInfo in itemsToExecute)
                 {
                     string itemKey = hardenItemInfo.ItemKey;
-                    // When neither passed nor failed is set after all the branches, the item
-                    // falls through to the execution-record checks at the end of the loop.
-                    bool passed = false;
-                    bool failed = false;
+                    // flag marks a definite pass and flag2 a definite failure. When neither is set
+                    // after all the branches, the item falls through to the execution-record
+                    // checks at the end of the loop.
+                    bool flag = false;
+                    bool flag2 = false;
                     // Item keys are matched by exact string, including the parenthesised text. A
                     // key that differs in any character matches no branch and goes straight to the
                     // execution-record fallback.
@@ -101,28 +103,28 @@ namespace WinSystemHarden
                             }
                             if (ruleFound)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "netsh advfirewall firewall delete rule name=\"Block_TCP_445\"", "");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Block high-risk port 445 (SMB ransomware entry) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Block high-risk port 445 (SMB ransomware entry) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch (UnauthorizedAccessException)
                         {
-                            failedCount++;
-                            failReasons += "    • Block high-risk port 445 (SMB ransomware entry) - Requires elevation\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Block high-risk port 445 (SMB ransomware entry) - Requires elevation\n";
+                            flag2 = true;
                         }
                         catch (Exception ex)
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • Block high-risk port 445 (SMB ransomware entry) - " + ex.Message + "\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • Block high-risk port 445 (SMB ransomware entry) - " + ex.Message + "\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Block high-risk ports 135/139 (network vulnerabilities)")
@@ -147,15 +149,15 @@ namespace WinSystemHarden
                             }
                             if (found135 && found139)
                             {
-                                successCount++;
+                                num++;
                                 // Only one netsh command is recorded as the rollback for this
                                 // item.
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "netsh advfirewall firewall delete rule name=\"Block_TCP_135\"", "");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
+                                num2++;
                                 // The missing ports are listed in the message; for example, when
                                 // only Block_TCP_139 exists, the line ends with "missing rules:
                                 // 135".
@@ -168,21 +170,21 @@ namespace WinSystemHarden
                                 {
                                     missingPorts += "139 ";
                                 }
-                                failReasons = failReasons + "    • Block high-risk ports 135/139 (network vulnerabilities) - Harden not effective (missing rules: " + missingPorts.Trim() + ")\n";
-                                failed = true;
+                                text2 = text2 + "    • Block high-risk ports 135/139 (network vulnerabilities) - Harden not effective (missing rules: " + missingPorts.Trim() + ")\n";
+                                flag2 = true;
                             }
                         }
                         catch (UnauthorizedAccessException)
                         {
-                            failedCount++;
-                            failReasons += "    • Block high-risk ports 135/139 (network vulnerabilities) - Requires elevation\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Block high-risk ports 135/139 (network vulnerabilities) - Requires elevation\n";
+                            flag2 = true;
                         }
                         catch (Exception ex)
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • Block high-risk ports 135/139 (network vulnerabilities) - " + ex.Message + "\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • Block high-risk ports 135/139 (network vulnerabilities) - " + ex.Message + "\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable high-risk SMBv1 protocol (prevent vulnerability attacks)")
@@ -195,24 +197,24 @@ namespace WinSystemHarden
                             int? smb1 = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters", "SMB1", 1) as int?;
                             if (smb1.GetValueOrDefault(1) == 0)
                             {
-                                successCount++;
+                                num++;
                                 // GetRegViewArg is appended so that the rollback writes to the
                                 // same registry view that was read.
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v SMB1 /t REG_DWORD /d 1 /f " + GetRegViewArg(), "1");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable high-risk SMBv1 protocol (prevent vulnerability attacks) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable high-risk SMBv1 protocol (prevent vulnerability attacks) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable high-risk SMBv1 protocol (prevent vulnerability attacks) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable high-risk SMBv1 protocol (prevent vulnerability attacks) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable LLMNR protocol (prevent internal network hijacking)")
@@ -224,22 +226,22 @@ namespace WinSystemHarden
                             int? enableMulticast = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\DNSCache\\Parameters", "EnableMulticast", 1) as int?;
                             if (enableMulticast.GetValueOrDefault(1) == 0)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\DNSCache\\Parameters\" /v EnableMulticast /t REG_DWORD /d 1 /f " + GetRegViewArg(), "1");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable LLMNR protocol (prevent internal network hijacking) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable LLMNR protocol (prevent internal network hijacking) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable LLMNR protocol (prevent internal network hijacking) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable LLMNR protocol (prevent internal network hijacking) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable Remote Desktop (RDP 3389)")
@@ -252,22 +254,22 @@ namespace WinSystemHarden
                             int? denyTsConnections = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Control\\Terminal Server", "fDenyTSConnections", 0) as int?;
                             if (denyTsConnections.GetValueOrDefault() == 1)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Terminal Server\" /v fDenyTSConnections /t REG_DWORD /d 0 /f " + GetRegViewArg(), "0");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable Remote Desktop (RDP 3389) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable Remote Desktop (RDP 3389) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable Remote Desktop (RDP 3389) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable Remote Desktop (RDP 3389) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable WiFi-Sense (prevent saved Wi-Fi password sharing)")
@@ -283,8 +285,8 @@ namespace WinSystemHarden
                                 // record, since there is nothing to restore.
                                 if (registryKey == null)
                                 {
-                                    successCount++;
-                                    passed = true;
+                                    num++;
+                                    flag = true;
                                 }
                                 else
                                 {
@@ -292,23 +294,23 @@ namespace WinSystemHarden
                                     // Only a DWORD 0 passes. A string "0" fails.
                                     if (value is int && (int)value == 0)
                                     {
-                                        successCount++;
-                                        passed = true;
+                                        num++;
+                                        flag = true;
                                     }
                                     else
                                     {
-                                        failedCount++;
-                                        failReasons += "    • Disable WiFi-Sense - AutoConnectAllowedOEM not set to 0\n";
-                                        failed = true;
+                                        num2++;
+                                        text2 += "    • Disable WiFi-Sense - AutoConnectAllowedOEM not set to 0\n";
+                                        flag2 = true;
                                     }
                                 }
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable WiFi-Sense - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable WiFi-Sense - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable NetBIOS over TCP/IP")
@@ -365,7 +367,7 @@ namespace WinSystemHarden
                             // than as vacuously complete.
                             if (interfaceCount > 0 && disabledCount == interfaceCount)
                             {
-                                successCount++;
+                                num++;
                                 bool isFirst = true;
                                 foreach (string rollbackCommand in rollbackCommands)
                                 {
@@ -386,22 +388,22 @@ namespace WinSystemHarden
                                         _pendingRecords[itemKey].Commands.Add(rollbackCommand);
                                     }
                                 }
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
+                                num2++;
                                 // The message shows disabled and total interface counts; for
                                 // example, 2 of 3 interfaces at 2 gives "(2/3)".
-                                failReasons = failReasons + string.Format("    • Disable NetBIOS over TCP/IP - Not disabled on all interfaces ({0}/{1})\n", disabledCount, interfaceCount);
-                                failed = true;
+                                text2 = text2 + string.Format("    • Disable NetBIOS over TCP/IP - Not disabled on all interfaces ({0}/{1})\n", disabledCount, interfaceCount);
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable NetBIOS over TCP/IP - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable NetBIOS over TCP/IP - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable default system shares C$/ADMIN$")
@@ -413,22 +415,22 @@ namespace WinSystemHarden
                             int? autoShareServer = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters", "AutoShareServer", 1) as int?;
                             if (autoShareServer.GetValueOrDefault(1) == 0)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v AutoShareServer /t REG_DWORD /d 1 /f " + GetRegViewArg(), "1");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable default system shares C$/ADMIN$ - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable default system shares C$/ADMIN$ - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable default system shares C$/ADMIN$ - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable default system shares C$/ADMIN$ - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable Remote Registry (prevent remote tampering)")
@@ -456,14 +458,14 @@ namespace WinSystemHarden
                         catch { }
                         if (remoteRegistryDisabled)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failReasons += "    • Disable Remote Registry (prevent remote tampering) - Service not actually disabled (value below target)\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable Remote Registry (prevent remote tampering) - Service not actually disabled (value below target)\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable Telnet Service (high-risk remote tool)")
@@ -493,9 +495,9 @@ namespace WinSystemHarden
                         // the execution-record fallback at the end of the loop.
                         if (!isKnownService)
                         {
-                            skippedCount++;
-                            skipReasons += "    • Telnet Server (TlntSvr) not installed (already compliant)\n";
-                            passed = true;
+                            num3++;
+                            text += "    • Telnet Server (TlntSvr) not installed (already compliant)\n";
+                            flag = true;
                         }
                     }
                     if (itemKey == "Disable Windows Remote Assistance")
@@ -527,16 +529,16 @@ namespace WinSystemHarden
                         }
                         if (remoteAssistanceDisabled)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failed = true;
+                            num2++;
+                            flag2 = true;
                             // This line is written with a leading newline and an "X" marker
                             // instead of the bullet format used by most other failures.
-                            failReasons += "\n  X Disable Windows Remote Assistance - Remote assistance not actually disabled (value below target)";
+                            text2 += "\n  X Disable Windows Remote Assistance - Remote assistance not actually disabled (value below target)";
                         }
                     }
                     if (itemKey == "Disable System Diagnostic Tracking Service")
@@ -561,14 +563,14 @@ namespace WinSystemHarden
                         catch { }
                         if (diagTrackDisabled)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failReasons += "    • Disable System Diagnostic Tracking Service - Service not actually disabled (value below target)\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable System Diagnostic Tracking Service - Service not actually disabled (value below target)\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable Windows Script Host (WSH)")
@@ -580,22 +582,22 @@ namespace WinSystemHarden
                             int? wshEnabled = SafeRegistryGetValue(RegistryHive.LocalMachine, "SOFTWARE\\Microsoft\\Windows Script Host\\Settings", "Enabled", 1) as int?;
                             if (wshEnabled.GetValueOrDefault(1) == 0)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SOFTWARE\\Microsoft\\Windows Script Host\\Settings\" /v Enabled /t REG_DWORD /d 1 /f " + GetRegViewArg(), "1");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable Windows Script Host (WSH) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable Windows Script Host (WSH) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable Windows Script Host (WSH) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable Windows Script Host (WSH) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable UPnP (prevent internal network scanning)")
@@ -620,14 +622,14 @@ namespace WinSystemHarden
                         catch { }
                         if (upnpDisabled)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failReasons += "    • Disable UPnP (prevent internal network scanning) - Service not actually disabled (value below target)\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable UPnP (prevent internal network scanning) - Service not actually disabled (value below target)\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Enable UAC (prevent privilege escalation)")
@@ -639,22 +641,22 @@ namespace WinSystemHarden
                             int? enableLua = SafeRegistryGetValue(RegistryHive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "EnableLUA", 0) as int?;
                             if (enableLua.GetValueOrDefault() == 1)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System\" /v EnableLUA /t REG_DWORD /d 0 /f " + GetRegViewArg(), "0");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Enable UAC (prevent privilege escalation) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Enable UAC (prevent privilege escalation) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Enable UAC (prevent privilege escalation) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable UAC (prevent privilege escalation) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     // This branch heads an if/else-if chain with the Guest and SAM checks. Those
@@ -673,24 +675,24 @@ namespace WinSystemHarden
                             int promptOnSecureDesktop = (secureDesktop as int?).GetValueOrDefault(1);
                             if (consentPromptBehaviorAdmin == 2 && promptOnSecureDesktop == 1)
                             {
-                                successCount++;
+                                num++;
                                 // The rollback restores ConsentPromptBehaviorAdmin to 5 only.
                                 // PromptOnSecureDesktop is not in the rollback command.
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\" + policyKey + "\" /v ConsentPromptBehaviorAdmin /t REG_DWORD /d 5 /f " + GetRegViewArg(), "5");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Set UAC to Always Notify - ConsentPromptBehaviorAdmin/PromptOnSecureDesktop not at target\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Set UAC to Always Notify - ConsentPromptBehaviorAdmin/PromptOnSecureDesktop not at target\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Set UAC to Always Notify - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Set UAC to Always Notify - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     else if (itemKey == "Disable Guest account")
@@ -711,14 +713,14 @@ namespace WinSystemHarden
                                         guestFound = true;
                                         if (Convert.ToBoolean(managementObject["Disabled"]))
                                         {
-                                            successCount++;
-                                            passed = true;
+                                            num++;
+                                            flag = true;
                                         }
                                         else
                                         {
-                                            failedCount++;
-                                            failReasons += "    • Disable Guest account - Harden not effective (value below target)\n";
-                                            failed = true;
+                                            num2++;
+                                            text2 += "    • Disable Guest account - Harden not effective (value below target)\n";
+                                            flag2 = true;
                                         }
                                     }
                                 }
@@ -726,17 +728,17 @@ namespace WinSystemHarden
                                 // "not disabled" case.
                                 if (!guestFound)
                                 {
-                                    failedCount++;
-                                    failReasons += "    • Disable Guest account - Guest account not found\n";
-                                    failed = true;
+                                    num2++;
+                                    text2 += "    • Disable Guest account - Guest account not found\n";
+                                    flag2 = true;
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • Disable Guest account - " + ex.Message + "\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • Disable Guest account - " + ex.Message + "\n";
+                            flag2 = true;
                         }
                     }
                     else if (itemKey == "Disable anonymous SAM account enumeration")
@@ -748,22 +750,22 @@ namespace WinSystemHarden
                             int? restrictAnonymousSam = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Control\\Lsa", "restrictanonymoussam", 0) as int?;
                             if (restrictAnonymousSam.GetValueOrDefault() == 1)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Lsa\" /v restrictanonymoussam /t REG_DWORD /d 0 /f " + GetRegViewArg(), "0");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable anonymous SAM account enumeration - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable anonymous SAM account enumeration - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable anonymous SAM account enumeration - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable anonymous SAM account enumeration - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Set PowerShell execution policy to RemoteSigned")
@@ -792,21 +794,21 @@ namespace WinSystemHarden
                             // this machine-wide registry value is checked.
                             if (currentPolicy.Equals("RemoteSigned", StringComparison.OrdinalIgnoreCase))
                             {
-                                successCount++;
-                                passed = true;
+                                num++;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons = failReasons + "    • Set PowerShell execution policy to RemoteSigned - Current policy: " + currentPolicy + "\n";
-                                failed = true;
+                                num2++;
+                                text2 = text2 + "    • Set PowerShell execution policy to RemoteSigned - Current policy: " + currentPolicy + "\n";
+                                flag2 = true;
                             }
                         }
                         catch (Exception ex)
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • Set PowerShell execution policy to RemoteSigned - " + ex.Message + "\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • Set PowerShell execution policy to RemoteSigned - " + ex.Message + "\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Restrict anonymous access to named pipes and shares")
@@ -818,22 +820,22 @@ namespace WinSystemHarden
                             int? restrictAnonymous = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Control\\Lsa", "restrictanonymous", 0) as int?;
                             if (restrictAnonymous.GetValueOrDefault() == 1)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Lsa\" /v restrictanonymous /t REG_DWORD /d 0 /f " + GetRegViewArg(), "0");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Restrict anonymous access to named pipes and shares - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Restrict anonymous access to named pipes and shares - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Restrict anonymous access to named pipes and shares - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Restrict anonymous access to named pipes and shares - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Enable password complexity security policy")
@@ -845,22 +847,22 @@ namespace WinSystemHarden
                             int? passwordComplexity = ReadPasswordComplexity();
                             if (passwordComplexity.GetValueOrDefault() == 1)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, PasswordComplexityCommand(0), "0");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Enable password complexity security policy - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Enable password complexity security policy - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Enable password complexity security policy - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable password complexity security policy - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Enable 5-minute auto lock screen (prevent unattended access)")
@@ -889,21 +891,21 @@ namespace WinSystemHarden
                             // 300 seconds is the five minutes in the item name.
                             if (inactivitySecs == 300 && timeoutText == "300" && secureText == "1")
                             {
-                                successCount++;
-                                passed = true;
+                                num++;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Enable 5-minute auto lock screen (prevent unattended access) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Enable 5-minute auto lock screen (prevent unattended access) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Enable 5-minute auto lock screen (prevent unattended access) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable 5-minute auto lock screen (prevent unattended access) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Harden critical registry key permissions")
@@ -914,21 +916,21 @@ namespace WinSystemHarden
                             // at any registry key ACL, under the system directory of this Windows.
                             if (IsWorldWriteLocked(Path.Combine(Environment.SystemDirectory, "config")))
                             {
-                                successCount++;
-                                passed = true;
+                                num++;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Harden critical registry key permissions - Harden not effective (Everyone can still write)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Harden critical registry key permissions - Harden not effective (Everyone can still write)\n";
+                                flag2 = true;
                             }
                         }
                         catch (Exception ex)
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • Harden critical registry key permissions - " + ex.Message + "\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • Harden critical registry key permissions - " + ex.Message + "\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Limit NTP time correction (prevent time drift abuse)")
@@ -941,22 +943,22 @@ namespace WinSystemHarden
                             // 172800 seconds is 48 hours; the rollback writes that value back.
                             if (maxPosPhaseCorrection.GetValueOrDefault(172800) <= 300)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\W32Time\\Config\" /v MaxPosPhaseCorrection /t REG_DWORD /d 172800 /f " + GetRegViewArg(), "172800");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Limit NTP time correction (prevent time drift abuse) - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Limit NTP time correction (prevent time drift abuse) - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Limit NTP time correction (prevent time drift abuse) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Limit NTP time correction (prevent time drift abuse) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable USB/CD-ROM AutoRun")
@@ -968,22 +970,22 @@ namespace WinSystemHarden
                             // and it is also the value the rollback restores.
                             if (noDriveTypeAutoRun.GetValueOrDefault(91) == 255)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer\" /v NoDriveTypeAutoRun /t REG_DWORD /d 91 /f " + GetRegViewArg(), "91");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable USB/CD-ROM AutoRun - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable USB/CD-ROM AutoRun - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable USB/CD-ROM AutoRun - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable USB/CD-ROM AutoRun - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Enable Data Execution Prevention (DEP)")
@@ -1045,33 +1047,33 @@ namespace WinSystemHarden
                                     }
                                     if (depEnabled)
                                     {
-                                        successCount++;
-                                        passed = true;
+                                        num++;
+                                        flag = true;
                                     }
                                     else
                                     {
-                                        failedCount++;
+                                        num2++;
                                         // The message depends on the cause: unusable bcdedit
                                         // output (shown with its exit code), or an nx line with a
                                         // value outside the targets.
                                         if (!nxLineFound && !outputUsable)
                                         {
-                                            failReasons = failReasons + "    • Enable Data Execution Prevention (DEP) - bcdedit output invalid/empty (exit=" + exitCode.ToString() + ")\n";
+                                            text2 = text2 + "    • Enable Data Execution Prevention (DEP) - bcdedit output invalid/empty (exit=" + exitCode.ToString() + ")\n";
                                         }
                                         else
                                         {
-                                            failReasons += "    • Enable Data Execution Prevention (DEP) - nx value not set to OptIn/AlwaysOn\n";
+                                            text2 += "    • Enable Data Execution Prevention (DEP) - nx value not set to OptIn/AlwaysOn\n";
                                         }
-                                        failed = true;
+                                        flag2 = true;
                                     }
                                 }
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Enable Data Execution Prevention (DEP) - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable Data Execution Prevention (DEP) - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Enable ASLR memory randomization")
@@ -1083,22 +1085,22 @@ namespace WinSystemHarden
                             int? moveImages = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Memory Management", "MoveImages", 0) as int?;
                             if (moveImages.GetValueOrDefault() >= 1)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Memory Management\" /v MoveImages /t REG_DWORD /d 0 /f " + GetRegViewArg(), "0");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Enable ASLR memory randomization - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Enable ASLR memory randomization - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Enable ASLR memory randomization - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable ASLR memory randomization - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Enable SEHOP structured exception handling protection")
@@ -1110,22 +1112,22 @@ namespace WinSystemHarden
                             int? disableExceptionChainValidation = SafeRegistryGetValue(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Control\\Session Manager\\kernel", "DisableExceptionChainValidation", 1) as int?;
                             if (disableExceptionChainValidation.GetValueOrDefault(1) == 0)
                             {
-                                successCount++;
+                                num++;
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\kernel\" /v DisableExceptionChainValidation /t REG_DWORD /d 1 /f " + GetRegViewArg(), "1");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Enable SEHOP structured exception handling protection - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Enable SEHOP structured exception handling protection - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Enable SEHOP structured exception handling protection - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable SEHOP structured exception handling protection - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Disable location services")
@@ -1135,24 +1137,24 @@ namespace WinSystemHarden
                             int? disableLocation = SafeRegistryGetValue(RegistryHive.LocalMachine, "SOFTWARE\\Policies\\Microsoft\\Windows\\LocationAndSensors", "DisableLocation", 0) as int?;
                             if (disableLocation.GetValueOrDefault() == 1)
                             {
-                                successCount++;
+                                num++;
                                 // The rollback deletes the policy value instead of writing a
                                 // number back; "null" is the original-value marker stored with it.
                                 AddRollbackRecord(itemKey, hardenItemInfo.GroupKey, "reg delete \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\LocationAndSensors\" /v DisableLocation /f " + GetRegViewArg(), "null");
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Disable location services - DisableLocation not 1\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Disable location services - DisableLocation not 1\n";
+                                flag2 = true;
                             }
                         }
                         catch
                         {
-                            failedCount++;
-                            failReasons += "    • Disable location services - Verification read error\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Disable location services - Verification read error\n";
+                            flag2 = true;
                         }
                     }
                     if (itemKey == "Prevent regular users from modifying Hosts file")
@@ -1174,7 +1176,7 @@ namespace WinSystemHarden
                             bool hasAllowWrite = usersRules.Any((FileSystemAccessRule r) => r.FileSystemRights.HasFlag(FileSystemRights.Write) && r.AccessControlType == AccessControlType.Allow);
                             if (hasDenyWrite && !hasAllowWrite)
                             {
-                                successCount++;
+                                num++;
                                 // The current ACL is backed up under a timestamped name before the
                                 // record is made, so an ACL rollback has a file to restore from.
                                 string aclBackup = BackupAcl(hostsPath, string.Format("hosts_acl_{0:yyyyMMddHHmmss}.xml", DateTime.Now));
@@ -1189,26 +1191,26 @@ namespace WinSystemHarden
                                     hostsRecord.AclBackupPath = aclBackup;
                                     hostsRecord.AclTargetPath = hostsPath;
                                 }
-                                passed = true;
+                                flag = true;
                             }
                             else
                             {
-                                failedCount++;
-                                failReasons += "    • Prevent regular users from modifying Hosts file - Harden not effective (value below target)\n";
-                                failed = true;
+                                num2++;
+                                text2 += "    • Prevent regular users from modifying Hosts file - Harden not effective (value below target)\n";
+                                flag2 = true;
                             }
                         }
                         catch (UnauthorizedAccessException)
                         {
-                            failedCount++;
-                            failReasons += "    • Prevent regular users from modifying Hosts file - Requires elevation\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Prevent regular users from modifying Hosts file - Requires elevation\n";
+                            flag2 = true;
                         }
                         catch (Exception ex)
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • Prevent regular users from modifying Hosts file - " + ex.Message + "\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • Prevent regular users from modifying Hosts file - " + ex.Message + "\n";
+                            flag2 = true;
                         }
                     }
                     // This branch heads an if/else-if chain with the LSA and audit-policy checks,
@@ -1231,14 +1233,14 @@ namespace WinSystemHarden
                         }
                         if (startupLocked)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failed = true;
-                            failReasons += "\n  X Prevent writing to startup directory - Write not locked for normal users (value below target)";
+                            num2++;
+                            flag2 = true;
+                            text2 += "\n  X Prevent writing to startup directory - Write not locked for normal users (value below target)";
                         }
                     }
                     else if (itemKey == "Enable LSA Protection (RunAsPPL)")
@@ -1250,14 +1252,14 @@ namespace WinSystemHarden
                         int runAsPpl;
                         if (runAsPplValue != null && int.TryParse(runAsPplValue.ToString().Trim(), out runAsPpl) && runAsPpl == 1)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failed = true;
-                            failReasons += "    • Enable LSA Protection (RunAsPPL) - RunAsPPL != 1\n";
+                            num2++;
+                            flag2 = true;
+                            text2 += "    • Enable LSA Protection (RunAsPPL) - RunAsPPL != 1\n";
                         }
                     }
                     else if (itemKey == "Enable security audit policy")
@@ -1285,21 +1287,21 @@ namespace WinSystemHarden
                         bool failureAudited = auditOutput.Contains("Failure") || auditOutput.Contains("失败");
                         if (successAudited && failureAudited)
                         {
-                            successCount++;
-                            passed = true;
+                            num++;
+                            flag = true;
                         }
                         else
                         {
-                            failedCount++;
-                            failed = true;
-                            failReasons += "    • Enable security audit policy - Logon audit (Success and Failure) not enabled\n";
+                            num2++;
+                            flag2 = true;
+                            text2 += "    • Enable security audit policy - Logon audit (Success and Failure) not enabled\n";
                         }
                     }
                     // Reached when bcdedit was not found, so no verdict was made above. DEP then
                     // counts only if a pending record exists, or an applied history entry from the
                     // last 60 minutes carries a command containing {current}. Without either, it
                     // fails with "bcdedit.exe not found".
-                    if (!passed && !failed && itemKey == "Enable Data Execution Prevention (DEP)")
+                    if (!flag && !flag2 && itemKey == "Enable Data Execution Prevention (DEP)")
                     {
                         DateTime refTime = _currentBatchTime ?? DateTime.Now;
                         // The 60-minute window is measured from the batch start, not from now. An
@@ -1307,38 +1309,38 @@ namespace WinSystemHarden
                         bool depRecorded = _pendingRecords.ContainsKey(itemKey) || _hardenHistory.Any((HardenRecord h) => h.ItemName == itemKey && !h.IsRolledBack && (refTime - h.Time).TotalMinutes < 60.0 && h.Commands != null && h.Commands.Any((string cmd) => cmd.Contains("{current}")));
                         if (!depRecorded)
                         {
-                            failedCount++;
-                            failReasons += "    • Enable Data Execution Prevention (DEP) - bcdedit.exe not found\n";
-                            failed = true;
+                            num2++;
+                            text2 += "    • Enable Data Execution Prevention (DEP) - bcdedit.exe not found\n";
+                            flag2 = true;
                         }
                     }
                     // Fallback for any item that no branch settled: an unmatched key, an installed
                     // Telnet service, or DEP accepted by the check above. It passes only with a
                     // pending record or a history entry applied within the last 60 minutes, and
                     // that pass adds no failure text.
-                    if (!passed && !failed)
+                    if (!flag && !flag2)
                     {
                         DateTime refTime = _currentBatchTime ?? DateTime.Now;
                         bool executionRecorded = _pendingRecords.ContainsKey(itemKey) || _hardenHistory.Any((HardenRecord h) => h.ItemName == itemKey && !h.IsRolledBack && (refTime - h.Time).TotalMinutes < 60.0);
                         if (executionRecorded)
                         {
-                            successCount++;
+                            num++;
                         }
                         else
                         {
-                            failedCount++;
-                            failReasons = failReasons + "    • " + itemKey + " - No execution record (harden not applied)\n";
-                            failed = true;
+                            num2++;
+                            text2 = text2 + "    • " + itemKey + " - No execution record (harden not applied)\n";
+                            flag2 = true;
                         }
                     }
                 }
-                summaryMsg = GenerateHardenResultMessage(totalChecked, successCount, failedCount, skippedCount, skipReasons, failReasons);
+                summaryMsg = GenerateHardenResultMessage(totalChecked, num, num2, num3, text, text2);
                 progressForm.UpdateStatus("Completed!");
                 AddHardenLog(string.Format("Selected {0} System Hardening Items Completed!", totalChecked), LogLevel.Info);
                 AddHardenLog(summaryMsg, LogLevel.Info);
                 // Only verified successes are added to the session total. Skipped items and
                 // failures are not.
-                _thisSessionHardenedCount += successCount;
+                _thisSessionHardenedCount += num;
                 // UI work is marshalled through SafeUpdateUI: the history, the Rollback page and
                 // the top bar's counts are refreshed there.
                 SafeUpdateUI(delegate
